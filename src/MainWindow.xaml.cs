@@ -382,6 +382,13 @@ public sealed partial class MainWindow : Window
 
     private void OnDataReceived(byte[] data, int length)
     {
+        // While a file transfer runs, the link's bytes go to the transfer tool instead.
+        if (_fileTransfer.TryWriteInput(data, length))
+        {
+            UpdateCounters();
+            return;
+        }
+
         // Broadcast to TCP server clients if running
         _tcpServer?.Broadcast(data, length);
 
@@ -915,16 +922,22 @@ public sealed partial class MainWindow : Window
 
         AppendTerminalText($"\r\n--- {dirWord}: {path} ---\r\n");
 
-        var result = await _fileTransfer.ExecuteAsync(direction, protocol, path, cts.Token);
+        var toSerial = _settings.ConnectionType == ConnectionType.Serial;
+        var result = await _fileTransfer.ExecuteAsync(direction, protocol, path, data =>
+        {
+            if (toSerial)
+                _serial?.Write(data);
+            else
+                _tcp?.Write(data);
+        }, cts.Token);
 
         // Backfill the speed graph with the transferred bytes over the transfer duration.
         var elapsedSec = (DateTime.Now - startTime).TotalSeconds;
         if (result.BytesTransferred > 0)
         {
             bool backfillIsTx = direction == TransferDirection.Send;
-            // The transfer bypasses the link byte counters, so its bytes are spread across graph
-            // samples of 250 ms each. For example, a 3 s transfer fills 12 samples, with a minimum
-            // of 1.
+            // The transfer's bytes are spread across graph samples of 250 ms each. For example, a
+            // 3 s transfer fills 12 samples, with a minimum of 1.
             int backfillSamples = (int)Math.Max((DateTime.Now - startTime).TotalMilliseconds / 250, 1);
             _speedMonitor.BackfillTransfer(backfillIsTx, result.BytesTransferred, backfillSamples);
         }

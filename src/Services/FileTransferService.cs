@@ -33,13 +33,15 @@ public sealed class FileTransferService
     }
 
     /// <summary>
-    /// Execute a file transfer using lrzsz.
+    /// Execute a file transfer using lrzsz. What the tool writes goes to sendToLink; what the
+    /// link receives meanwhile is handed to the tool through TryWriteInput.
     /// Returns TransferResult with success/failure and any error output from stderr.
     /// </summary>
     public async Task<TransferResult> ExecuteAsync(
         TransferDirection direction,
         TransferProtocol protocol,
         string filePath,
+        Action<byte[]> sendToLink,
         CancellationToken ct)
     {
         var tool = GetToolName(direction, protocol);
@@ -65,7 +67,12 @@ public sealed class FileTransferService
         {
             // rz (protocol negotiates filename) or rx (single file)
             if (protocol == TransferProtocol.XMODEM)
-                startInfo.ArgumentList.Add(filePath);
+            {
+                // rx refuses absolute paths in lrzsz's restricted mode, so it runs in the file's
+                // folder with the bare file name.
+                startInfo.WorkingDirectory = Path.GetDirectoryName(filePath);
+                startInfo.ArgumentList.Add(Path.GetFileName(filePath));
+            }
             else
             {
                 // For rz and rb the sender supplies the file name, so filePath must be a directory
@@ -77,6 +84,7 @@ public sealed class FileTransferService
             }
         }
 
+        CancellationTokenSource? linkedCts = null;
         try
         {
             using var process = Process.Start(startInfo);
@@ -91,7 +99,7 @@ public sealed class FileTransferService
             }
 
             // Linking to the caller's token lets either the caller or Cancel stop the waits below.
-            var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             lock (_lock)
             {
                 _childProcess = process;
@@ -109,24 +117,25 @@ public sealed class FileTransferService
                 stderrOutput = await process.StandardError.ReadToEndAsync(linkedToken);
             }, linkedToken);
 
-            // If this is cancelled, control jumps straight to the catch, so the fields set above
-            // are not cleared there and the linked source is not disposed.
+            // Everything the tool writes goes out on the link until the tool exits.
+            var stdoutTask = Task.Run(() =>
+            {
+                var buffer = new byte[4096];
+                int read;
+                while ((read = process.StandardOutput.BaseStream.Read(buffer, 0, buffer.Length)) > 0)
+                    sendToLink(buffer[..read]);
+            });
+
+            // If this is cancelled, control jumps straight to the catch; the finally below still
+            // clears the fields set above and disposes the linked source.
             await process.WaitForExitAsync(linkedToken);
             await stderrTask;
-
-            lock (_lock)
-            {
-                _childProcess = null;
-                _cancelCts = null;
-                // The linked source is disposed under the lock, so Cancel never calls Cancel on a
-                // source it has just read from a field that was disposed under it.
-                linkedCts.Dispose();
-            }
+            await stdoutTask.WaitAsync(linkedToken);
 
             long bytes = 0;
-            // Only a send reports a byte count, and it is the whole file size whether or not every
-            // byte was delivered. A receive always reports 0.
-            if (direction == TransferDirection.Send && File.Exists(filePath))
+            // Only a send that succeeded reports a byte count, the whole file size. A receive
+            // always reports 0.
+            if (direction == TransferDirection.Send && process.ExitCode == 0 && File.Exists(filePath))
                 bytes = new FileInfo(filePath).Length;
 
             return new TransferResult
@@ -170,6 +179,35 @@ public sealed class FileTransferService
                 Direction = direction,
             };
         }
+        finally
+        {
+            lock (_lock)
+            {
+                _childProcess = null;
+                _cancelCts = null;
+                // The linked source is disposed under the lock, so Cancel never calls Cancel on a
+                // source it has just read from a field that was disposed under it.
+                linkedCts?.Dispose();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Hands bytes the link received to the running tool's stdin. Returns false when no transfer
+    /// runs, so the bytes belong to the terminal.
+    /// </summary>
+    public bool TryWriteInput(byte[] data, int length)
+    {
+        Process? process;
+        lock (_lock) process = _childProcess;
+        if (process == null) return false;
+        try
+        {
+            process.StandardInput.BaseStream.Write(data, 0, length);
+            process.StandardInput.BaseStream.Flush();
+        }
+        catch (Exception) { /* the tool has exited */ }
+        return true;
     }
 
     /// <summary>Cancel a running transfer by killing the child process.</summary>
