@@ -80,6 +80,9 @@ public sealed partial class MainWindow : Window
         PeriodCombo.SelectedIndex = (byte)_settings.SpeedPanelPeriod;
         TerminalBox.FontSize = _settings.FontSize;
         FormatCombo.SelectedIndex = (byte)_settings.InputFormat;
+        TcpHostBox.Text = _settings.TcpHost;
+        TcpPortBox.Value = _settings.TcpPort;
+        DelayBox.Value = _settings.IntercharDelay;
         if (_settings.SpeedPanelVisible) ShowSpeedPanel(true);
 
         // Timers
@@ -254,6 +257,7 @@ public sealed partial class MainWindow : Window
             var portName = (PortCombo.SelectedItem as ComboBoxItem)?.Content?.ToString()
                         ?? PortCombo.SelectedItem?.ToString();
             if (string.IsNullOrEmpty(portName)) return;
+            _settings.Port = portName;
 
             _serial?.Open(portName, _settings.BaudRate, _settings.DataBits,
                           _settings.Parity, _settings.StopBitsValue, _settings.FlowControl);
@@ -269,6 +273,8 @@ public sealed partial class MainWindow : Window
                 return;
             }
             var port = (int)TcpPortBox.Value;
+            _settings.TcpHost = host;
+            _settings.TcpPort = port;
             if (_tcp != null)
                 await _tcp.ConnectAsync(host, port);
         }
@@ -567,6 +573,7 @@ public sealed partial class MainWindow : Window
         // last. For example, 5 bytes at 100 ms take about 400 ms. The input box is disabled for
         // that time so a second send cannot interleave with the first.
         var delay = (int)DelayBox.Value;
+        _settings.IntercharDelay = delay;
         if (delay > 0)
         {
             SendBox.IsEnabled = false;
@@ -1247,7 +1254,7 @@ public sealed partial class MainWindow : Window
     private void RefreshPorts_Click(object sender, RoutedEventArgs e) => RefreshPorts();
 
     /// <summary>
-    /// Clears and refills the port list and selects the first port if any exist.
+    /// Clears and refills the port list and selects the saved port, else the first, if any exist.
     /// </summary>
     private void RefreshPorts()
     {
@@ -1256,7 +1263,7 @@ public sealed partial class MainWindow : Window
         foreach (var port in ports)
             PortCombo.Items.Add(new ComboBoxItem { Content = port.Name });
         if (PortCombo.Items.Count > 0)
-            PortCombo.SelectedIndex = 0;
+            PortCombo.SelectedIndex = Math.Max(Array.FindIndex(ports, p => p.Name == _settings.Port), 0);
     }
 
     /// <summary>Find the internal ScrollViewer in a visual tree.</summary>
