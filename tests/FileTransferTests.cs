@@ -73,13 +73,14 @@ public sealed class FileTransferTests : IDisposable
         Assert.Equal("after"u8.ToArray(), _receiver.Terminal.WaitFor(5)); // the terminal has the link again
 
         var source = SourceFile(30000);
-        var receive = _receiver.Run(TransferDirection.Receive, TransferProtocol.ZMODEM, into);
-        var send = await _sender.Run(TransferDirection.Send, TransferProtocol.ZMODEM, source);
-        var received = await receive;
+        var send = _sender.Run(TransferDirection.Send, TransferProtocol.ZMODEM, source);
+        await Task.Delay(500);
+        var received = await _receiver.Run(TransferDirection.Receive, TransferProtocol.ZMODEM, into);
+        var sent = await send;
 
-        Assert.True(send.Success, send.ErrorMessage + send.StderrOutput);
+        Assert.True(sent.Success, sent.ErrorMessage + sent.StderrOutput);
         Assert.True(received.Success, received.ErrorMessage + received.StderrOutput);
-        Assert.Equal(30000, send.BytesTransferred);
+        Assert.Equal(30000, sent.BytesTransferred);
         Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(into, "source.bin")));
     }
 
