@@ -36,12 +36,18 @@ public class SpeedMonitorTests
     public void A_transfer_is_spread_over_the_last_samples()
     {
         var monitor = new SpeedMonitor();
-        for (int i = 0; i < 10; i++) monitor.Sample(0, 0);
+        for (int i = 0; i < 6; i++) monitor.Sample(0, 0);
+        // The link's counter includes the transfer's bytes while they move, unevenly.
+        foreach (var total in new long[] { 500, 1500, 3500, 4000 }) monitor.Sample(0, total);
 
         monitor.BackfillTransfer(isTx: true, bytes: 4000, numSamples: 4); // 4000 bytes in 1 s
 
         var samples = Samples(monitor, TimePeriod.TenSeconds);
         Assert.All(samples.Take(6), s => Assert.Equal(0, s.TxBytesPerSec));
         Assert.All(samples.Skip(6), s => Assert.Equal(new SpeedSample(0, 4000), s));
+
+        // The counters were sampled already, so unchanged totals give no speed, not a negative one.
+        monitor.Sample(0, 4000);
+        Assert.Equal(new SpeedSample(0, 0), Samples(monitor, TimePeriod.TenSeconds)[^1]);
     }
 }

@@ -63,6 +63,8 @@ public sealed class SpeedMonitor
     /// Backfill speed data for a completed file transfer.
     /// Distributes the transfer bytes evenly across the last N samples,
     /// so the speedometer reflects that data moved during the transfer.
+    /// The link counters already include these bytes and were sampled while they moved,
+    /// so the previous totals stay as they are.
     /// </summary>
     public void BackfillTransfer(bool isTx, long bytes, int numSamples)
     {
@@ -86,13 +88,6 @@ public sealed class SpeedMonitor
             else
                 _buffer[pos].RxBytesPerSec = bytesPerSecond;
         }
-
-        // Bumps the previous total so the next Sample does not count these bytes again if the
-        // cumulative counter also includes them.
-        if (isTx)
-            _prevTx += bytes;
-        else
-            _prevRx += bytes;
     }
 
     /// <summary>Reset all samples (e.g. on disconnect/clear).</summary>
