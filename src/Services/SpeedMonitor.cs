@@ -63,8 +63,6 @@ public sealed class SpeedMonitor
     /// Backfill speed data for a completed file transfer.
     /// Distributes the transfer bytes evenly across the last N samples,
     /// so the speedometer reflects that data moved during the transfer.
-    /// The link counters already include these bytes and were sampled while they moved,
-    /// so the previous totals stay as they are.
     /// </summary>
     public void BackfillTransfer(bool isTx, long bytes, int numSamples)
     {
