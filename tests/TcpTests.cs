@@ -53,6 +53,41 @@ public class TcpTests
     }
 
     [Fact]
+    public async Task A_peer_close_and_a_failed_write_are_reported()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        using var tcp = new TcpService(DispatcherQueue.GetForCurrentThread());
+        var states = new Received<(bool Connected, string Status)>();
+        tcp.ConnectionChanged += (connected, status) => states.Add((connected, status));
+
+        await tcp.ConnectAsync("127.0.0.1", port);
+        using (var peer = await listener.AcceptTcpClientAsync())
+        {
+            Assert.Equal((true, ""), states.Next());
+            peer.Close();
+            Assert.Equal((false, ""), states.Next());
+        }
+
+        await tcp.ConnectAsync("127.0.0.1", port);
+        using (var peer = await listener.AcceptTcpClientAsync())
+        {
+            Assert.Equal((true, ""), states.Next());
+            peer.LingerState = new LingerOption(true, 0); // closing sends a reset
+            peer.Close();
+            Assert.False(states.Next().Connected);
+        }
+
+        tcp.Write(Encoding.ASCII.GetBytes("lost"));
+        var failed = states.Next();
+        Assert.False(failed.Connected);
+        Assert.NotEmpty(failed.Status);
+        Assert.Equal(0, tcp.TxBytes);
+        listener.Stop();
+    }
+
+    [Fact]
     public async Task Connecting_to_a_closed_port_reports_the_error()
     {
         using var tcp = new TcpService(DispatcherQueue.GetForCurrentThread());

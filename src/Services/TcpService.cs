@@ -34,8 +34,11 @@ public sealed class TcpService : IDisposable
     {
         try
         {
-            // Reconnecting drops the old client, but the old read loop's token is not cancelled
-            // here.
+            // Reconnecting cancels the old read loop before its client is dropped, so the loop
+            // does not report the drop as an error.
+            _readCts?.Cancel();
+            _readCts?.Dispose();
+            _readCts = null;
             _client?.Dispose();
             _client = new TcpClient();
             await _client.ConnectAsync(host, port);
@@ -80,7 +83,10 @@ public sealed class TcpService : IDisposable
             // Counts only after Write returns, so a failed write leaves TxBytes unchanged.
             TxBytes += data.Length;
         }
-        catch (Exception) { /* write errors */ }
+        catch (Exception ex)
+        {
+            _dispatcher.TryEnqueue(() => ConnectionChanged?.Invoke(false, ex.Message));
+        }
     }
 
     public void Dispose()
@@ -106,8 +112,15 @@ public sealed class TcpService : IDisposable
                 var data = buffer[..read];
                 _dispatcher.TryEnqueue(() => DataReceived?.Invoke(data, data.Length));
             }
+            // Close and a reconnect cancel the loop and report for themselves.
+            if (!ct.IsCancellationRequested)
+                _dispatcher.TryEnqueue(() => ConnectionChanged?.Invoke(false, string.Empty));
         }
         catch (OperationCanceledException) { }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            if (!ct.IsCancellationRequested)
+                _dispatcher.TryEnqueue(() => ConnectionChanged?.Invoke(false, ex.Message));
+        }
     }
 }
