@@ -281,12 +281,13 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Disconnect closes only the link type currently selected, then always stops the relay server.
+    /// Disconnect closes the open link, whichever type is selected now, then always stops the relay
+    /// server.
     /// </summary>
     private void Disconnect()
     {
-        if (_settings.ConnectionType == ConnectionType.Serial)
-            _serial?.Close();
+        if (_serial?.IsOpen == true)
+            _serial.Close();
         else
             _tcp?.Close();
 
@@ -451,9 +452,9 @@ public sealed partial class MainWindow : Window
 
     /// <summary>
     /// Appends to the terminal by reading the whole document and writing it back with SetText, so
-    /// each call costs time in proportion to the text already shown. Trailing CR/LF are trimmed
-    /// from the current text before the new text is joined on. Without that, line breaks would pile
-    /// up at the end on every call, because GetText returns a closing paragraph mark.
+    /// each call costs time in proportion to the text already shown. The one closing paragraph mark
+    /// that GetText returns is dropped before the new text is joined on. Without that, line breaks
+    /// would pile up at the end on every call; the text's own line breaks stay.
     /// </summary>
     private void AppendTerminalText(string text)
     {
@@ -461,7 +462,7 @@ public sealed partial class MainWindow : Window
         // Native RichEditBox — SetText replaces the whole contents.
         TerminalBox.Document.GetText(TextGetOptions.None, out var current);
         TerminalBox.Document.SetText(TextSetOptions.None,
-            current.TrimEnd('\r', '\n') + text);
+            (current.EndsWith('\r') ? current[..^1] : current) + text);
         // Scroll to end
         var sv = FindScrollViewer(TerminalBox);
         sv?.ChangeView(null, sv.ScrollableHeight, null, true);
