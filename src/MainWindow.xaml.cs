@@ -501,7 +501,7 @@ public sealed partial class MainWindow : Window
         {
             TimestampMode.Simple => $"[{DateTime.Now:HH:mm:ss}] ",
             TimestampMode.Extended => $"[{DateTime.Now:HH:mm:ss.fff}] ",
-            TimestampMode.Delta => $"[+{(DateTime.Now - _lastDataTime).TotalSeconds.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)}s] ",
+            TimestampMode.Delta => $"[+{(DateTime.Now - _lastDataTime).TotalSeconds.ToString("F3", CultureInfo.InvariantCulture)}s] ",
             _ => string.Empty
         };
     }
@@ -674,8 +674,8 @@ public sealed partial class MainWindow : Window
                 var t = p.Trim();
                 if (string.IsNullOrEmpty(t)) continue;
                 var hex = t.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? t[2..] : t;
-                output.Add(byte.Parse(hex, System.Globalization.NumberStyles.HexNumber,
-                    System.Globalization.CultureInfo.InvariantCulture));
+                output.Add(byte.Parse(hex, NumberStyles.HexNumber,
+                    CultureInfo.InvariantCulture));
             }
             return output.ToArray();
         }
@@ -686,8 +686,8 @@ public sealed partial class MainWindow : Window
         var bytes = new byte[cleaned.Length / 2];
         for (int i = 0; i < bytes.Length; i++)
             bytes[i] = byte.Parse(cleaned.Substring(i * 2, 2),
-                System.Globalization.NumberStyles.HexNumber,
-                System.Globalization.CultureInfo.InvariantCulture);
+                NumberStyles.HexNumber,
+                CultureInfo.InvariantCulture);
         return bytes;
     }
 
@@ -704,7 +704,7 @@ public sealed partial class MainWindow : Window
         {
             var t = p.Trim();
             if (string.IsNullOrEmpty(t)) continue;
-            if (!byte.TryParse(t, System.Globalization.CultureInfo.InvariantCulture, out var v))
+            if (!byte.TryParse(t, CultureInfo.InvariantCulture, out var v))
                 throw new FormatException($"Invalid decimal byte value: '{t}' (must be 0-255)");
             output.Add(v);
         }
@@ -719,13 +719,13 @@ public sealed partial class MainWindow : Window
         for (int offset = 0; offset < length; offset += 16)
         {
             int rowLength = Math.Min(16, length - offset);
-            sb.Append(offset.ToString("X4", System.Globalization.CultureInfo.InvariantCulture));
+            sb.Append(offset.ToString("X4", CultureInfo.InvariantCulture));
             sb.Append("  ");
             for (int col = 0; col < 16; col++)
             {
                 if (col == 8) sb.Append(' ');
                 if (col < rowLength)
-                    sb.Append(data[offset + col].ToString("X2", System.Globalization.CultureInfo.InvariantCulture));
+                    sb.Append(data[offset + col].ToString("X2", CultureInfo.InvariantCulture));
                 else
                     sb.Append("  ");
                 sb.Append(' ');
@@ -915,7 +915,7 @@ public sealed partial class MainWindow : Window
 
         var panel = new StackPanel { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
         panel.Children.Add(new FontIcon { Glyph = direction == TransferDirection.Send ? "\uE898" : "\uE896", FontSize = 48 });
-        panel.Children.Add(new TextBlock { Text = $"{dirWord}...", FontSize = 18, FontWeight = Microsoft.UI.Text.FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center });
+        panel.Children.Add(new TextBlock { Text = $"{dirWord}...", FontSize = 18, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center });
         panel.Children.Add(new TextBlock { Text = baseName, Foreground = (SolidColorBrush)Application.Current.Resources["TextFillColorSecondaryBrush"], TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 280, HorizontalAlignment = HorizontalAlignment.Center });
         panel.Children.Add(new TextBlock { Text = $"via {protocol}", Foreground = (SolidColorBrush)Application.Current.Resources["TextFillColorSecondaryBrush"], FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center });
         panel.Children.Add(progressBar);
@@ -990,12 +990,12 @@ public sealed partial class MainWindow : Window
     private static string FormatTransferTerminalMessage(double elapsedSec, long bytes)
     {
         string timeStr = elapsedSec < 60
-            ? $"{elapsedSec.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)}s"
-            : $"{(int)elapsedSec / 60}m {(elapsedSec - (int)elapsedSec / 60 * 60).ToString("F1", System.Globalization.CultureInfo.InvariantCulture)}s";
+            ? $"{elapsedSec.ToString("F1", CultureInfo.InvariantCulture)}s"
+            : $"{(int)elapsedSec / 60}m {(elapsedSec - (int)elapsedSec / 60 * 60).ToString("F1", CultureInfo.InvariantCulture)}s";
         if (bytes <= 0 || elapsedSec <= 0)
             return $" ({timeStr})";
         double bps = bytes / elapsedSec;
-        string spdStr = bps >= 1024.0 * 1024.0 ? $"{(bps / (1024.0 * 1024.0)).ToString("F1", System.Globalization.CultureInfo.InvariantCulture)} MB/s" : bps >= 1024.0 ? $"{(bps / 1024.0).ToString("F1", System.Globalization.CultureInfo.InvariantCulture)} KB/s" : $"{bps.ToString("F0", System.Globalization.CultureInfo.InvariantCulture)} B/s";
+        string spdStr = bps >= 1024.0 * 1024.0 ? $"{(bps / (1024.0 * 1024.0)).ToString("F1", CultureInfo.InvariantCulture)} MB/s" : bps >= 1024.0 ? $"{(bps / 1024.0).ToString("F1", CultureInfo.InvariantCulture)} KB/s" : $"{bps.ToString("F0", CultureInfo.InvariantCulture)} B/s";
         return $" ({timeStr}, {spdStr})";
     }
 
@@ -1003,12 +1003,12 @@ public sealed partial class MainWindow : Window
     private static string FormatTransferResult(double elapsedSec, long bytes)
     {
         string timeStr = elapsedSec < 60
-            ? $"{elapsedSec.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)}s"
-            : $"{(int)elapsedSec / 60}m {(elapsedSec - (int)elapsedSec / 60 * 60).ToString("F1", System.Globalization.CultureInfo.InvariantCulture)}s";
+            ? $"{elapsedSec.ToString("F1", CultureInfo.InvariantCulture)}s"
+            : $"{(int)elapsedSec / 60}m {(elapsedSec - (int)elapsedSec / 60 * 60).ToString("F1", CultureInfo.InvariantCulture)}s";
         if (bytes <= 0 || elapsedSec <= 0)
             return timeStr;
         double bps = bytes / elapsedSec;
-        string spdStr = bps >= 1024.0 * 1024.0 ? $"{(bps / (1024.0 * 1024.0)).ToString("F1", System.Globalization.CultureInfo.InvariantCulture)} MB/s" : bps >= 1024.0 ? $"{(bps / 1024.0).ToString("F1", System.Globalization.CultureInfo.InvariantCulture)} KB/s" : $"{bps.ToString("F0", System.Globalization.CultureInfo.InvariantCulture)} B/s";
+        string spdStr = bps >= 1024.0 * 1024.0 ? $"{(bps / (1024.0 * 1024.0)).ToString("F1", CultureInfo.InvariantCulture)} MB/s" : bps >= 1024.0 ? $"{(bps / 1024.0).ToString("F1", CultureInfo.InvariantCulture)} KB/s" : $"{bps.ToString("F0", CultureInfo.InvariantCulture)} B/s";
         return $"{timeStr} — {spdStr}";
     }
 
@@ -1184,9 +1184,9 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private static string FormatSpeed(double bytesPerSec)
     {
-        if (bytesPerSec < 1024) return $"{bytesPerSec.ToString("F0", System.Globalization.CultureInfo.InvariantCulture)} B/s";
-        if (bytesPerSec < 1048576) return $"{(bytesPerSec / 1024).ToString("F1", System.Globalization.CultureInfo.InvariantCulture)} KB/s";
-        return $"{(bytesPerSec / 1048576).ToString("F1", System.Globalization.CultureInfo.InvariantCulture)} MB/s";
+        if (bytesPerSec < 1024) return $"{bytesPerSec.ToString("F0", CultureInfo.InvariantCulture)} B/s";
+        if (bytesPerSec < 1048576) return $"{(bytesPerSec / 1024).ToString("F1", CultureInfo.InvariantCulture)} KB/s";
+        return $"{(bytesPerSec / 1048576).ToString("F1", CultureInfo.InvariantCulture)} MB/s";
     }
 
     private void ServerToggle_Click(object sender, RoutedEventArgs e)
@@ -1270,9 +1270,9 @@ public sealed partial class MainWindow : Window
     /// <summary>Find the internal ScrollViewer in a visual tree.</summary>
     private static ScrollViewer? FindScrollViewer(DependencyObject obj)
     {
-        for (int i = 0; i < Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(obj); i++)
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(obj); i++)
         {
-            var child = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(obj, i);
+            var child = VisualTreeHelper.GetChild(obj, i);
             if (child is ScrollViewer sv) return sv;
             var result = FindScrollViewer(child);
             if (result != null) return result;
@@ -1319,8 +1319,8 @@ public sealed partial class MainWindow : Window
     private static string FormatBytes(long bytes)
     {
         if (bytes < 1024) return $"{bytes} B";
-        if (bytes < 1048576) return $"{(bytes / 1024.0).ToString("F1", System.Globalization.CultureInfo.InvariantCulture)} KB";
-        return $"{(bytes / 1048576.0).ToString("F1", System.Globalization.CultureInfo.InvariantCulture)} MB";
+        if (bytes < 1048576) return $"{(bytes / 1024.0).ToString("F1", CultureInfo.InvariantCulture)} KB";
+        return $"{(bytes / 1048576.0).ToString("F1", CultureInfo.InvariantCulture)} MB";
     }
 
     // ========================================================================
@@ -1330,7 +1330,7 @@ public sealed partial class MainWindow : Window
     private void SetBaud_Click(object sender, RoutedEventArgs e)
     {
         // Baud and data bits come from the menu item Tag. A Tag that does not parse is ignored.
-        if (sender is MenuFlyoutItem item && item.Tag is string tag && int.TryParse(tag, System.Globalization.CultureInfo.InvariantCulture, out var baud))
+        if (sender is MenuFlyoutItem item && item.Tag is string tag && int.TryParse(tag, CultureInfo.InvariantCulture, out var baud))
         {
             _settings.BaudRate = baud;
             UpdateConfigLabel();
@@ -1387,7 +1387,7 @@ public sealed partial class MainWindow : Window
 
     private void SetDataBits_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is MenuFlyoutItem item && item.Tag is string tag && int.TryParse(tag, System.Globalization.CultureInfo.InvariantCulture, out var bits))
+        if (sender is MenuFlyoutItem item && item.Tag is string tag && int.TryParse(tag, CultureInfo.InvariantCulture, out var bits))
         {
             _settings.DataBits = bits;
             UpdateConfigLabel();
@@ -1450,7 +1450,7 @@ public sealed partial class MainWindow : Window
     {
         var p = _settings.Parity switch { System.IO.Ports.Parity.Odd => 'O', System.IO.Ports.Parity.Even => 'E', _ => 'N' };
         var s = _settings.StopBitsValue == System.IO.Ports.StopBits.Two ? 2 : 1;
-        return $"{_settings.BaudRate.ToString(System.Globalization.CultureInfo.InvariantCulture)} {_settings.DataBits.ToString(System.Globalization.CultureInfo.InvariantCulture)}{p}{s.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
+        return $"{_settings.BaudRate.ToString(CultureInfo.InvariantCulture)} {_settings.DataBits.ToString(CultureInfo.InvariantCulture)}{p}{s.ToString(CultureInfo.InvariantCulture)}";
     }
 
     private void SendBreak_Click(object sender, RoutedEventArgs e)
@@ -1546,7 +1546,7 @@ public sealed partial class MainWindow : Window
                 Spacing = 8,
                 Children =
                 {
-                    new TextBlock { Text = "TheCommunicator", FontSize = 18, FontWeight = Microsoft.UI.Text.FontWeights.Bold },
+                    new TextBlock { Text = "TheCommunicator", FontSize = 18, FontWeight = FontWeights.Bold },
                     new TextBlock { Text = "Version 0.8.0" },
                     new TextBlock { Text = "Developer: Dana Whitfield" },
                     new TextBlock { Text = "Modern serial terminal with VTE4 terminal emulation." },
@@ -1561,7 +1561,7 @@ public sealed partial class MainWindow : Window
                         Child = new TextBlock
                         {
                             Text = $"Git commit: {commit}\nGit branch: {branch}\nRuntime: {dotnetVersion}\nBuild config: {buildConfig}\nBuild time: {buildTime}",
-                            FontFamily = new Microsoft.UI.Xaml.Media.FontFamily("Consolas"),
+                            FontFamily = new FontFamily("Consolas"),
                             FontSize = 11,
                             IsTextSelectionEnabled = true,
                             Foreground = (SolidColorBrush)Application.Current.Resources["TextFillColorSecondaryBrush"]
