@@ -1048,7 +1048,7 @@ public sealed partial class MainWindow : Window
 
     private void PeriodCombo_Changed(object sender, SelectionChangedEventArgs e)
     {
-        _settings.SpeedPanelPeriod = (TimePeriod)(byte)PeriodCombo.SelectedIndex;
+        _settings.SpeedPanelPeriod = (TimePeriod)PeriodCombo.SelectedIndex;
     }
 
     private void RxCanvas_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -1069,7 +1069,7 @@ public sealed partial class MainWindow : Window
     {
         if (SpeedPanel.Visibility != Visibility.Visible) return;
 
-        var period = (TimePeriod)(byte)PeriodCombo.SelectedIndex;
+        var period = (TimePeriod)PeriodCombo.SelectedIndex;
         int count = _speedMonitor.SamplesForPeriod(period);
 
         // Allocate fixed-size arrays so missing samples show as zero
@@ -1151,7 +1151,7 @@ public sealed partial class MainWindow : Window
         for (int i = 0; i < samples.Length; i++)
         {
             var x = i * xStep;
-            var y = height - ((double)samples[i] / maxVal) * height;
+            var y = height - (samples[i] / maxVal) * height;
             fillPoints.Add(new Windows.Foundation.Point(x, y));
         }
         fillPoints.Add(new Windows.Foundation.Point(width, height));
@@ -1167,7 +1167,7 @@ public sealed partial class MainWindow : Window
         for (int i = 0; i < samples.Length; i++)
         {
             var x = i * xStep;
-            var y = height - ((double)samples[i] / maxVal) * height;
+            var y = height - (samples[i] / maxVal) * height;
             lineColl.Add(new Windows.Foundation.Point(x, y));
         }
         var polyline = new Microsoft.UI.Xaml.Shapes.Polyline
@@ -1237,7 +1237,7 @@ public sealed partial class MainWindow : Window
 
     private void FormatCombo_Changed(object sender, SelectionChangedEventArgs e)
     {
-        _settings.InputFormat = (InputFormat)(byte)FormatCombo.SelectedIndex;
+        _settings.InputFormat = (InputFormat)FormatCombo.SelectedIndex;
     }
 
     /// <summary>
