@@ -89,12 +89,12 @@ public sealed partial class MainWindow : Window
         _statusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _statusTimer.Tick += StatusTimer_Tick;
 
-        _speedTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        _speedTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(SpeedMonitor.SampleIntervalMs) };
         _speedTimer.Tick += SpeedTimer_Tick;
 
         // Initial Connect button state
         ConnectBtn.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0x2E, 0xC2, 0x7E));
-        ConnectBtn.Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 255, 255));
+        ConnectBtn.Foreground = new SolidColorBrush(Colors.White);
 
         BuildFormatFlyout();
         SetupKeyboardShortcuts();
@@ -325,7 +325,7 @@ public sealed partial class MainWindow : Window
 
             // Connected: red background + white text
             ConnectBtn.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0xC0, 0x1C, 0x28));
-            ConnectBtn.Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 255, 255));
+            ConnectBtn.Foreground = new SolidColorBrush(Colors.White);
             ToolTipService.SetToolTip(ConnectBtn, "Disconnect");
 
             if (_settings.ConnectionType == ConnectionType.Serial)
@@ -363,7 +363,7 @@ public sealed partial class MainWindow : Window
 
             // Reset to green Connect button
             ConnectBtn.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0x2E, 0xC2, 0x7E));
-            ConnectBtn.Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 255, 255));
+            ConnectBtn.Foreground = new SolidColorBrush(Colors.White);
             ToolTipService.SetToolTip(ConnectBtn, "Connect");
 
             if (!string.IsNullOrEmpty(error))
@@ -946,7 +946,7 @@ public sealed partial class MainWindow : Window
             bool backfillIsTx = direction == TransferDirection.Send;
             // The transfer's bytes are spread across graph samples of 250 ms each. For example, a
             // 3 s transfer fills 12 samples, with a minimum of 1.
-            int backfillSamples = (int)Math.Max((DateTime.Now - startTime).TotalMilliseconds / 250, 1);
+            int backfillSamples = (int)Math.Max((DateTime.Now - startTime).TotalMilliseconds / SpeedMonitor.SampleIntervalMs, 1);
             _speedMonitor.BackfillTransfer(backfillIsTx, result.BytesTransferred, backfillSamples);
         }
 
