@@ -225,15 +225,13 @@ public sealed partial class MainWindow : Window
         fontDecreaseAccel.Invoked += (_, _) => FontSizeDecrease_Click(null!, null!);
         RootGrid.KeyboardAccelerators.Add(fontDecreaseAccel);
 
+        var captureAccel = new KeyboardAccelerator
         {
-            var captureAccel = new KeyboardAccelerator
-            {
-                Key = Windows.System.VirtualKey.L,
-                Modifiers = Windows.System.VirtualKeyModifiers.Control | Windows.System.VirtualKeyModifiers.Shift
-            };
-            captureAccel.Invoked += (_, _) => CaptureToFile_Click(null!, null!);
-            RootGrid.KeyboardAccelerators.Add(captureAccel);
-        }
+            Key = Windows.System.VirtualKey.L,
+            Modifiers = Windows.System.VirtualKeyModifiers.Control | Windows.System.VirtualKeyModifiers.Shift
+        };
+        captureAccel.Invoked += (_, _) => CaptureToFile_Click(null!, null!);
+        RootGrid.KeyboardAccelerators.Add(captureAccel);
     }
 
     // ========================================================================
@@ -769,10 +767,9 @@ public sealed partial class MainWindow : Window
         foreach (var entry in entries)
         {
             var item = new MenuFlyoutItem { Text = entry };
-            var captured = entry;
             item.Click += (_, _) =>
             {
-                SendBox.Text = captured;
+                SendBox.Text = entry;
                 SendBox.Focus(FocusState.Programmatic);
             };
             HistoryFlyout.Items.Add(item);
