@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window
         ConnectBtn.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0x2E, 0xC2, 0x7E));
         ConnectBtn.Foreground = new SolidColorBrush(Colors.White);
 
-        BuildFormatFlyout();
+        BuildControlCharFlyout();
         SetupKeyboardShortcuts();
         RefreshPorts();
 
@@ -777,12 +777,12 @@ public sealed partial class MainWindow : Window
     }
 
     // ========================================================================
-    // Format flyout (control character picker)
+    // Control character picker
     // ========================================================================
 
-    private void BuildFormatFlyout()
+    private void BuildControlCharFlyout()
     {
-        FormatFlyout.Items.Clear();
+        ControlCharFlyout.Items.Clear();
         for (int i = 0; i < ControlCharacters.Count; i++)
         {
             var name = ControlCharacters.Names[i];
@@ -798,7 +798,7 @@ public sealed partial class MainWindow : Window
                 SendBox.SelectionStart = pos + token.Length;
                 SendBox.Focus(FocusState.Programmatic);
             };
-            FormatFlyout.Items.Add(item);
+            ControlCharFlyout.Items.Add(item);
         }
     }
 
